@@ -1,11 +1,13 @@
 #!/bin/sh
-# Starts Modem Doctor USB here with the stand-ins: the modem stand-in on a serial port
-# (MODEM_PORT, default COM3, at MODEM_SETTINGS, default 115200,8,N,1, answering from
-# MODEM_PROFILE, default airlink), then the program. Without a DISPLAY it starts Xvfb on :99.
+# Starts Modem Doctor USB here with the stand-ins (as root): the USB/Net namespaces with the
+# modem stand-in's telnet side at 192.168.14.31, the modem stand-in on a serial port
+# (MODEM_PORT, default COM3, at MODEM_SETTINGS, default 115200,8,N,1), both answering from
+# MODEM_PROFILE (default airlink), then the program in the PC namespace. Without a DISPLAY it
+# starts Xvfb on :99. PROGRAM picks another program to start, such as the ConnectionPage example.
 set -e
 cd "$(dirname "$0")"
-stubs/build.sh
-dotnet build src >/dev/null
+stubs/build.sh >/dev/null
+dotnet build "${PROJECT:-src}" >/dev/null
 export MODEMDOCTOR_PORTS="${MODEMDOCTOR_PORTS:-$(mktemp -d)}"
 if [ -z "$DISPLAY" ]; then
 	Xvfb :99 >/dev/null 2>&1 &
@@ -13,9 +15,15 @@ if [ -z "$DISPLAY" ]; then
 	export DISPLAY=:99
 	echo "Xvfb on $DISPLAY"
 fi
-python3 -u stubs/modem.py --serial "${MODEM_PORT:-COM3}" --settings "${MODEM_SETTINGS:-115200,8,N,1}" \
-	--profile "${MODEM_PROFILE:-airlink}" &
-modem=$!
+stubs/usbnet.sh up
+profile="--profile ${MODEM_PROFILE:-airlink}"
+ip netns exec mdmodem python3 -u stubs/modem.py --telnet 192.168.14.31 $profile &
+telnet=$!
+python3 -u stubs/modem.py --serial "${MODEM_PORT:-COM3}" --settings "${MODEM_SETTINGS:-115200,8,N,1}" $profile &
+serial=$!
 sleep 1
-LD_PRELOAD=$PWD/stubs/build/libwin32com.so mono src/bin/Debug/net48/ModemDoctorUSB.exe || true
-kill $modem ${xvfb:-}
+ip netns exec mdpc env MODEMDOCTOR_MODEM_ADDRESS=192.168.14.31 LD_PRELOAD="$PWD/stubs/build/libwin32com.so" \
+	LD_LIBRARY_PATH="$PWD/stubs/build" MONO_PATH="$PWD/stubs/build" \
+	mono "${PROGRAM:-src/bin/Debug/net48/ModemDoctorUSB.exe}" || true
+kill $telnet $serial ${xvfb:-}
+stubs/usbnet.sh down

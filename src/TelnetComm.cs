@@ -58,7 +58,8 @@ namespace ModemDoctorUSB {
 
 		private Socket socket;
 		private int    timeout;
-		private string destAddr = "192.168.13.31";
+		// MODEMDOCTOR_MODEM_ADDRESS points the first connection elsewhere, for example at a test modem.
+		private string destAddr = Environment.GetEnvironmentVariable("MODEMDOCTOR_MODEM_ADDRESS") ?? "192.168.13.31";
 		private string password = "12345";
 		private string setting = "";
 		private string recv_buf = "";

@@ -28,7 +28,11 @@ namespace ModemDoctorUSB.Tests {
         /// Starts the stand-in with the given arguments and waits until it is ready.
         /// </summary>
         public ModemStandIn(string arguments) {
-            ProcessStartInfo info = new ProcessStartInfo("python3", "-u " + Path.Combine(Stubs, "modem.py") + " " + arguments);
+            string command = "-u " + Path.Combine(Stubs, "modem.py") + " " + arguments;
+            ProcessStartInfo info = new ProcessStartInfo("python3", command);
+            // The telnet side runs on the modem side of the USB/Net namespaces (stubs/usbnet.sh).
+            if (arguments.Contains("--telnet"))
+                info = new ProcessStartInfo("ip", "netns exec mdmodem python3 " + command);
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
             process = Process.Start(info);
@@ -41,6 +45,18 @@ namespace ModemDoctorUSB.Tests {
 
         public static ModemStandIn Serial(string port, string settings, string profile) {
             return new ModemStandIn("--serial " + port + " --settings " + settings + " --profile " + profile);
+        }
+
+        public static ModemStandIn Telnet(string profile) {
+            return new ModemStandIn("--telnet 192.168.14.31 --profile " + profile);
+        }
+
+        /// <summary>
+        /// Runs ip with the given arguments, for changing the PC side's adapters.
+        /// </summary>
+        public static void Ip(string arguments) {
+            Process ip = Process.Start(new ProcessStartInfo("ip", arguments) { UseShellExecute = false });
+            ip.WaitForExit();
         }
 
         /// <summary>
