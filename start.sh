@@ -3,11 +3,15 @@
 # modem stand-in's telnet side at 192.168.14.31, the modem stand-in on a serial port
 # (MODEM_PORT, default COM3, at MODEM_SETTINGS, default 115200,8,N,1), both answering from
 # MODEM_PROFILE (default airlink), then the program in the PC namespace. Without a DISPLAY it
-# starts Xvfb on :99. PROGRAM picks another program to start, such as the ConnectionPage example.
+# starts Xvfb on :99. "./start.sh example" starts the ConnectionPage example instead.
 set -e
 cd "$(dirname "$0")"
 stubs/build.sh >/dev/null
-dotnet build "${PROJECT:-src}" >/dev/null
+project=src program=src/bin/Debug/net48/ModemDoctorUSB.exe
+if [ "$1" = example ]; then
+	project=example program=example/bin/Debug/net48/ConnectionPageExample.exe
+fi
+dotnet build "$project" >/dev/null
 export MODEMDOCTOR_PORTS="${MODEMDOCTOR_PORTS:-$(mktemp -d)}"
 if [ -z "$DISPLAY" ]; then
 	Xvfb :99 >/dev/null 2>&1 &
@@ -24,6 +28,6 @@ serial=$!
 sleep 1
 ip netns exec mdpc env MODEMDOCTOR_MODEM_ADDRESS=192.168.14.31 LD_PRELOAD="$PWD/stubs/build/libwin32com.so" \
 	LD_LIBRARY_PATH="$PWD/stubs/build" MONO_PATH="$PWD/stubs/build" \
-	mono "${PROGRAM:-src/bin/Debug/net48/ModemDoctorUSB.exe}" || true
+	mono "$program" || true
 kill $telnet $serial ${xvfb:-}
 stubs/usbnet.sh down

@@ -5,6 +5,7 @@ set -e
 cd "$(dirname "$0")"
 stubs/build.sh
 dotnet build tests/ModemDoctorUSB.Tests
+dotnet build example
 stubs/usbnet.sh up
 trap 'stubs/usbnet.sh down' EXIT
 ip netns exec mdpc env MODEMDOCTOR_PORTS="$(mktemp -d)" MODEMDOCTOR_MODEM_ADDRESS=192.168.14.31 \

@@ -94,7 +94,7 @@ namespace ModemDoctorUSB
 
 			    //---------- first check if port is already open
 
-			    if(!SerialComm.Available(this.PortCombo.Text))
+			    if(!SerialComm.Available(@"\\.\" + this.PortCombo.Text))
 			    {
 				    throw new Exception("Unable to open port because it is already in use.\nPlease ensure no other applications are using the\nCOM port and try again.");
 			    }
