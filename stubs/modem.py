@@ -17,12 +17,12 @@ a wrong password every command gets ERROR.
 Replies go out in one write: the echo (ATE1), then "\\r\\n<reply>\\r\\n\\r\\nOK\\r\\n", or
 ERROR for a command the profile does not know.
 """
-import argparse, fcntl, os, pty, re, select, socket, struct, sys, termios, threading
+import argparse, fcntl, os, pty, re, select, socket, struct, termios, threading
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 BAUDS = {getattr(termios, "B%d" % b): b for b in (300, 600, 1200, 2400, 4800, 9600, 19200, 38400, 57600, 115200, 230400)}
 CMSPAR = 0o10000000000
-PASSTHRU_ATI1 = "Manufacturer: Sierra Wireless\r\nModel: MC5725"
+PASSTHRU_ATI1 = "Manufacturer: Sierra Wireless\r\nModel: EV-DO module"
 
 
 def say(*words):

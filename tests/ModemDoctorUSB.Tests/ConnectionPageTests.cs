@@ -72,9 +72,7 @@ namespace ModemDoctorUSB.Tests {
         [Fact]
         public void FailuresAreThrownWithTheirMessage() {
             using (ModemStandIn modem = ModemStandIn.Serial("COM3", "115200,8,N,1", "airlink")) {
-                SerialPort other = new SerialPort();
-                other.Port = @"\\.\COM3";
-                other.PortOpen = true;
+                SerialPort other = ModemStandIn.Hold("COM3");
                 try {
                     Show();
                     Get<ComboBox>("PortCombo").Text = "COM3";

@@ -51,9 +51,7 @@ namespace ModemDoctorUSB.Tests {
         [Fact]
         public void PortHeldElsewhereIsReported() {
             using (ModemStandIn modem = ModemStandIn.Serial("COM3", "115200,8,N,1", "airlink")) {
-                SerialPort other = new SerialPort();
-                other.Port = @"\\.\COM3";
-                other.PortOpen = true;
+                SerialPort other = ModemStandIn.Hold("COM3");
                 try {
                     frmModemDoctor form = Open("COM3", false);
                     List<string> messages = Erase(form);

@@ -52,6 +52,16 @@ namespace ModemDoctorUSB.Tests {
         }
 
         /// <summary>
+        /// Opens the port as another program would; it stays held until PortOpen is set false.
+        /// </summary>
+        public static SerialPort Hold(string port) {
+            SerialPort other = new SerialPort();
+            other.Port = @"\\.\" + port;
+            other.PortOpen = true;
+            return other;
+        }
+
+        /// <summary>
         /// Runs ip with the given arguments, for changing the PC side's adapters.
         /// </summary>
         public static void Ip(string arguments) {
