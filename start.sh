@@ -26,8 +26,6 @@ telnet=$!
 python3 -u stubs/modem.py --serial "${MODEM_PORT:-COM3}" --settings "${MODEM_SETTINGS:-115200,8,N,1}" $profile &
 serial=$!
 sleep 1
-ip netns exec mdpc env MODEMDOCTOR_MODEM_ADDRESS=192.168.14.31 LD_PRELOAD="$PWD/stubs/build/libwin32com.so" \
-	LD_LIBRARY_PATH="$PWD/stubs/build" MONO_PATH="$PWD/stubs/build" \
-	mono "$program" || true
+stubs/pc.sh mono "$program" || true
 kill $telnet $serial ${xvfb:-}
 stubs/usbnet.sh down
