@@ -216,7 +216,10 @@ BOOL SetCommState(HANDLE h, DCB *dcb)
 	t.c_cc[VSTOP] = dcb->XoffChar;
 	cfsetispeed(&t, speed);
 	cfsetospeed(&t, speed);
-	if (tcsetattr(fd, TCSANOW, &t) != 0)
+	/* The ioctl, not tcsetattr: on a pty the C library reads the settings back and reports
+	   EINVAL when only CSIZE or PARENB were asked for again and the pty kept CS8 without
+	   PARENB, while Windows takes the same DCB any number of times. */
+	if (ioctl(fd, TCSETS, &t) != 0)
 		return fail(ERROR_GEN_FAILURE);
 	ioctl(fd, ((dcb->flags >> 4) & 3) ? TIOCMBIS : TIOCMBIC, &dtr); /* fDtrControl; a pty has no DTR */
 	return 1;

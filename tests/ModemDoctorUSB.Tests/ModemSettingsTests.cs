@@ -79,17 +79,31 @@ namespace ModemDoctorUSB.Tests {
 
         [Fact]
         public void PassThroughIsDetectedAndLeft() {
+            // A model left by reopening the port, at 7 data bits and even parity: the reopened
+            // port must still hear the modem.
+            using (ModemStandIn standIn = ModemStandIn.Serial("COM3", "9600,7,E,1", "airlink")) {
+                SerialComm comm = new SerialComm();
+                Assert.True(comm.Connect("COM3", "9600", "7", Parities.Even, StopBits.One, Handshake.None));
+                modem.Port = comm;
+                ModemSettings.Model = Models.RavenE;
+                Assert.True(modem.Send("AT\\APASSTHRU"));
+                Assert.True(modem.InPassthruMode());
+                Assert.True(modem.ExitPassthruMode());
+                modem.GetModel();
+                Assert.Equal(Models.RavenX, ModemSettings.Model);
+                Assert.False(modem.InPassthruMode());
+                comm.Disconnect();
+            }
+            // A model left by the SOS sequence.
             using (ModemStandIn standIn = Connect("airlink")) {
                 Assert.False(modem.InPassthruMode());
-                foreach (Models model in new Models[] { Models.RavenE, Models.PinPointX }) {
-                    ModemSettings.Model = model;
-                    Assert.True(modem.Send("AT\\APASSTHRU"));
-                    Assert.True(modem.InPassthruMode());
-                    Assert.True(modem.ExitPassthruMode());
-                    Assert.False(modem.InPassthruMode());
-                }
+                ModemSettings.Model = Models.PinPointX;
+                Assert.True(modem.Send("AT\\APASSTHRU"));
+                Assert.True(modem.InPassthruMode());
+                Assert.True(modem.ExitPassthruMode());
+                Assert.False(modem.InPassthruMode());
                 string output = standIn.Output;
-                Assert.Equal(2, output.Split(new string[] { "pass-through off" }, StringSplitOptions.None).Length - 1);
+                Assert.Contains("pass-through off", output);
                 Assert.Contains("115200,8,N,1: ATZ", output);    // the SOS recovery
             }
         }
