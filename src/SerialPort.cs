@@ -163,14 +163,14 @@ namespace ModemDoctorUSB {
         /// </example>
         public bool PortOpen {
 			// Setting true while already open closes and reopens the port, which applies the
-			// current settings.
+			// current settings. Settings that the port cannot take leave it closed.
 			get { return online; }			
 			set {
 				if (value) {
 					if (online) {
 						this.Close();
 					}
-					this.Open();
+					if (!this.Open() && online) this.Close();
 				}
 				else {
 					if (online) {
@@ -382,6 +382,7 @@ namespace ModemDoctorUSB {
 			// and waits for the next event.
 			byte[] readbuf = new byte[64];
 			uint n;
+			OnCommEvent handler;
 								// rw nonsignaled on creation, auto reset, anonymous
 			AutoResetEvent hRxEvent = new AutoResetEvent(false);
 
@@ -441,10 +442,10 @@ namespace ModemDoctorUSB {
 								Array.Copy(readbuf,0,receiveBuf,receiveCount,copy);
 								receiveCount += copy;
 							}
-							if (commHandler!=null) {
+							if ((handler = commHandler)!=null) {
 								// Handlers run on the receive thread. A Windows Forms handler must
 								// marshal to the UI thread before touching controls.
-								commHandler(CommEvent.Receive);
+								handler(CommEvent.Receive);
 							}
 						}
 					}
@@ -452,21 +453,27 @@ namespace ModemDoctorUSB {
 				} // End if
 
 				if ((mask & Win32Com.EV_TXEMPTY) != 0) {
-					if (commHandler!=null) commHandler(CommEvent.Transmit);
+					if ((handler = commHandler)!=null) handler(CommEvent.Transmit);
 				}
 
 				if ((mask & Win32Com.EV_CTS) != 0) {
-					if (commHandler!=null) commHandler(CommEvent.CTS);
+					if ((handler = commHandler)!=null) handler(CommEvent.CTS);
 				}
 
 				if ((mask & Win32Com.EV_DSR) != 0) {
-					if (commHandler!=null) commHandler(CommEvent.DSR);
+					if ((handler = commHandler)!=null) handler(CommEvent.DSR);
 				}
 			  } // END while()
 			} // END try
 			catch {
-				// Any failure ends the thread here, including the abort from Close.
+				// Any failure ends the thread here, including the abort from Close. This thread's
+				// own pending wait or read is cancelled and waited for before the OVERLAPPED and
+				// the mask that it writes to are freed.
+				Win32Com.CancelIo(hPort);
+				Win32Com.GetOverlappedResult(hPort,lpOverlapped,out n,true);
 				if (lpOverlapped!=IntPtr.Zero) Marshal.FreeHGlobal(lpOverlapped);
+				Marshal.FreeHGlobal(ptrMask);
+				hRxEvent.Close();
 			}		
 		} // END ReceiveThread()
 
@@ -482,12 +489,17 @@ namespace ModemDoctorUSB {
 			int err;
 			uint n = 0;
 
-			// ERROR_IO_PENDING counts as success. Other failures are only written to the console
+			// A pending write is waited for, with data pinned, so neither data nor the OVERLAPPED
+			// is still in use when Send returns. Other failures are only written to the console
 			// and never thrown.
+			GCHandle pin = GCHandle.Alloc(data, GCHandleType.Pinned);
 			if (!Win32Com.WriteFile(hPort,data,(uint)data.Length,out n,ptrOverlapped)) {
 				if ((err = Marshal.GetLastWin32Error()) != Win32Com.ERROR_IO_PENDING)
 				    Console.WriteLine("Send to serial port failed (error " + err + ")");
+				else
+					Win32Com.GetOverlappedResult(hPort,ptrOverlapped,out n,true);
 			}
+			pin.Free();
 		}
 
         /// <summary>
@@ -514,8 +526,9 @@ namespace ModemDoctorUSB {
 		}
         private void Close()
         {
-			// Pending I/O is cancelled first, then the receive thread is aborted with a wait of at
-			// most 100 ms, before the handle it uses is closed.
+			// This thread's pending I/O is cancelled first (the receive thread cancels its own as it
+			// ends), then the receive thread is aborted with a wait of at most 100 ms, before the
+			// handle it uses is closed.
 			Win32Com.CancelIo(hPort);
 
 			if (rxThread!=null) {
@@ -529,6 +542,7 @@ namespace ModemDoctorUSB {
 			try {
 			  if (ptrOverlapped != IntPtr.Zero) {
 					Marshal.FreeHGlobal(ptrOverlapped);
+					ptrOverlapped = IntPtr.Zero;
 		      }
 			} catch { }
 

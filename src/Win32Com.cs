@@ -75,6 +75,10 @@ namespace ModemDoctorUSB {
 		internal static extern bool CancelIo(IntPtr hFile);
 
 		[DllImport("kernel32.dll", SetLastError=true)]
+		internal static extern bool GetOverlappedResult(IntPtr hFile, IntPtr lpOverlapped,
+			out uint lpNumberOfBytesTransferred, bool bWait);
+
+		[DllImport("kernel32.dll", SetLastError=true)]
 		internal static extern bool EscapeCommFunction(IntPtr hFile, uint dwFunc);
 
 		[StructLayout(LayoutKind.Sequential)]

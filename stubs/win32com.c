@@ -132,6 +132,13 @@ BOOL CancelIo(HANDLE h)
 	return 1;
 }
 
+BOOL GetOverlappedResult(HANDLE h, void *overlapped, DWORD *count, BOOL wait)
+{
+	/* Nothing is left pending here, so there is nothing to wait for; counts are not kept. */
+	*count = 0;
+	return port_fd(h) < 0 ? fail(ERROR_INVALID_HANDLE) : 1;
+}
+
 BOOL GetCommModemStatus(HANDLE h, DWORD *status)
 {
 	int fd = port_fd(h), lines;

@@ -52,6 +52,13 @@ namespace ModemDoctorUSB.Tests {
                 Assert.True(ModemSettings.Current.Port.Connected);
                 string output = modem.WaitFor("9600,7,E,1: ATE0Q0V1");
                 Assert.DoesNotContain("ATE1Q0V1", output);
+                // Data bits that the port cannot take leave it closed and are reported.
+                Get<ComboBox>("DataBitsCombo").SelectedItem = "4";
+                Exception refused = Assert.Throws<Exception>(delegate { page.OnWizardNext(); });
+                Assert.StartsWith("Unable to connect to port.", refused.Message);
+                Get<ComboBox>("DataBitsCombo").SelectedItem = "7";
+                page.OnWizardNext();
+                Assert.True(ModemSettings.Current.Port.Connected);
             }
         }
 
