@@ -119,6 +119,10 @@ namespace ModemDoctorUSB {
 
         static private bool start = true;
         /// <summary>
+        /// True while SendCommand lets UI handlers run during its wait
+        /// </summary>
+        static private bool waiting = false;
+        /// <summary>
         /// non-static ctor
         /// </summary>
         public SerialComm() {
@@ -210,6 +214,10 @@ namespace ModemDoctorUSB {
 
         public override bool SendCommand(string command) {
             int start;
+            // A command sent from a UI handler while another waits for its reply is refused, so
+            // that it does not take the waiting command's reply.
+            if (waiting)
+                return false;
             SendCommandAsync(command);
 
             start = System.Environment.TickCount;
@@ -223,9 +231,9 @@ namespace ModemDoctorUSB {
                     System.Console.WriteLine("Timeout (" + command + "): " + recv_buf);
                     return false;
                 }
-                // Keeps the UI responsive while waiting, but it also lets other UI handlers
-                // re-enter and send commands mid-wait.
-                Application.DoEvents();
+                // Keeps the UI responsive while waiting. Other UI handlers may run meanwhile.
+                waiting = true;
+                try { Application.DoEvents(); } finally { waiting = false; }
                 System.Threading.Thread.Sleep(100); ;
             } while (recv_buf.IndexOf("\r\nOK\r\n") < 0 &&
                      recv_buf.IndexOf("\r\nERROR\r\n") < 0);
@@ -266,8 +274,10 @@ namespace ModemDoctorUSB {
 
         public override string Parse(string key) {
             try {
-                // The +1 skips one separator after the key. If the key is missing, start becomes
-                // key.Length and the value comes from near the start of the buffer.
+                // The +1 skips one separator after the key. A key missing from the reply gives an
+                // empty value.
+                if (recv_buf.IndexOf(key) < 0)
+                    return string.Empty;
                 int start = recv_buf.IndexOf(key) + key.Length + 1;
                 int end = recv_buf.IndexOf('\n', start);
                 if (end < 0) {
@@ -326,7 +336,7 @@ namespace ModemDoctorUSB {
                         retVal = SendCommand("ATZ");
                         Disconnect();
                         Settings = OldSettings;
-                        retVal = retVal && Connect();
+                        retVal = Connect() && retVal;
                     }
                 }
             }
@@ -345,7 +355,8 @@ namespace ModemDoctorUSB {
             if (!retVal) {
                 if (reset) {
                     // Once the user has reset the modem by hand and confirmed, success is reported
-                    // even though automatic recovery failed.
+                    // even though automatic recovery failed. The port was reopened at the old
+                    // settings above.
                     MessageBox.Show("Failed to reset the modem automatically.\nPlease reset it manually and click OK to continue.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return true;
                 }

@@ -63,6 +63,7 @@ namespace ModemDoctorUSB {
 		private string password = "12345";
 		private string setting = "";
 		private string recv_buf = "";
+		private bool   waiting = false; // true while SendCommandImp lets UI handlers run
 		private byte[] buf = new byte[1024];
 		private System.Threading.Timer keepalive = null;
 		private byte[] telnetGoAhead = { 255, 249 }; // Telnet GA command
@@ -280,12 +281,14 @@ namespace ModemDoctorUSB {
 		    
 				// Skips each 0xFF byte together with the byte after it. Poll(0) never blocks.
 				for(int index = 0; index < count; index++,offset++) {
-					while(buf[index] == 0xff) 
+					while(index < count && buf[index] == 0xff) 
 						index += 2;
+					if(index >= count)
+						break;
 				    buf[offset] = buf[index];
 				}
 		    
-				if((offset -= 1) > 0) // Poll will sometimes return an empty string
+				if(offset > 0) // Poll will sometimes return an empty string
 					return Encoding.ASCII.GetString(buf, 0, offset);
 			}
 			
@@ -303,6 +306,9 @@ namespace ModemDoctorUSB {
 		/// </summary>
 		private bool SendCommandImp(string command, int retries)
 		{
+			// A command sent from a UI handler while another waits for its reply is refused.
+			if(waiting)
+				return false;
 			try {
 				SendCommandAsync(command);
 
@@ -312,7 +318,8 @@ namespace ModemDoctorUSB {
 				do {
 					inner += 100;
 					Thread.Sleep(100);
-					Application.DoEvents();
+					waiting = true;
+					try { Application.DoEvents(); } finally { waiting = false; }
 					recv_buf += PollSocket();
 				}
 				// Stops at an OK or ERROR line, or after timeout ms in 100 ms steps. A timeout of
@@ -374,7 +381,9 @@ namespace ModemDoctorUSB {
 			
 			try {
 				// The value runs from one character past the key to the line end. For "Model: X"
-				// and key "Model" it returns "X".
+				// and key "Model" it returns "X". A key missing from the reply gives "".
+				if(recv_buf.IndexOf(key) < 0)
+					return String.Empty;
 				int begIndex = recv_buf.IndexOf(key) + key.Length + 1;
 				int endIndex = recv_buf.IndexOf('\n', begIndex);
 				if(endIndex < 0)
@@ -501,8 +510,7 @@ namespace ModemDoctorUSB {
 			int rc = 0;
 			bool adapterMatched = false;
 
-			// Up to five passes, 1 s apart. Error 87 resets the count, so repeated 87 results keep
-			// it looping.
+			// Up to five passes, 1 s apart. Error 87 ends the pass, and the next pass starts over.
 			for(int retry = 0; retry < 5; retry++) {
 				foreach(TelnetComm.AdapterInfo info in TelnetComm.GetAdapters()) {
 					if(adapterName == info.name) { // Found the active adapter for this instance
@@ -522,7 +530,7 @@ namespace ModemDoctorUSB {
 						if(rc == 0) // Success
 							return;
 						else if(rc == 87) // Invalid parameter, start over
-							retry = 0;
+							break;
 					}
 				}
 				Thread.Sleep(1000);

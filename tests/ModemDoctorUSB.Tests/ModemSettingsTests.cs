@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -38,6 +39,17 @@ namespace ModemDoctorUSB.Tests {
                 Assert.Equal(40321, modem.GetPRLVer());
                 Assert.True(modem.ResetModem());
                 Assert.False(modem.Send("AT+UNKNOWN"));
+                // A command that a UI event sends while another waits is refused; the waiting
+                // command keeps its own reply.
+                bool nested = true;
+                System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+                timer.Interval = 1;
+                timer.Tick += delegate { timer.Stop(); nested = modem.Send("ATI3"); };
+                timer.Start();
+                Thread.Sleep(50);
+                Assert.True(modem.Send("ATI1"));
+                Assert.Equal("AirLink Raven X EV-DO\r\n0403", modem.Port.Receive);
+                Assert.False(nested);
             }
         }
 
@@ -46,6 +58,7 @@ namespace ModemDoctorUSB.Tests {
             using (Connect("sb555")) {
                 Assert.True(modem.GetTechnology());
                 Assert.Equal(Technologies.CDMA_SB555, ModemSettings.Technology);
+                Assert.Equal("", modem.Port.Parse("GSN"));    // not in the ATI0 reply
                 Assert.True(modem.GetESN());
                 Assert.Equal("09000801569", ModemSettings.ESN);
                 Assert.Equal(384, modem.GetChannel());
@@ -92,6 +105,14 @@ namespace ModemDoctorUSB.Tests {
                 modem.GetModel();
                 Assert.Equal(Models.RavenX, ModemSettings.Model);
                 Assert.False(modem.InPassthruMode());
+                // A model left by SOS whose ATZ at 115200 goes unheard: after the manual reset
+                // the port is open again at the old settings.
+                ModemSettings.Model = Models.PinPointX;
+                comm.TimeOut = 1000;
+                Assert.True(modem.Send("AT\\APASSTHRU"));
+                List<string> texts = FormDriver.Run(delegate { Assert.True(modem.ExitPassthruMode()); });
+                Assert.StartsWith("Failed to reset the modem automatically.", texts[0]);
+                Assert.True(modem.Send("AT"));
                 comm.Disconnect();
             }
             // A model left by the SOS sequence.
