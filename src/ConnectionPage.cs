@@ -173,6 +173,7 @@ namespace ModemDoctorUSB
 
 			    if(!port.Connected || !port.ReadyToSend)
 			    {
+				    port.Disconnect();
 				    throw new Exception("Unable to connect to port. Please ensure the modem\nis plugged in, powered on, and the comm port is not\nalready in use.");
 			    }
 
@@ -314,7 +315,7 @@ namespace ModemDoctorUSB
 				"600",
 				"1200",
 				"2400",
-				"3200",
+				"4800",
 				"9600",
 				"19200",
 				"38400",

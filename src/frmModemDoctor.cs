@@ -247,7 +247,7 @@ namespace ModemDoctorUSB
 				"600",
 				"1200",
 				"2400",
-				"3200",
+				"4800",
 				"9600",
 				"19200",
 				"38400",
@@ -405,6 +405,8 @@ namespace ModemDoctorUSB
 				if (!SerialComm.Available(@"\\.\" + PortCombo.Text))
 				{
 					MessageBox.Show("Unable to open port because it is already in use.\nPlease ensure no other applications are using the\nCOM port and try again.", "Modem Doctor (USB)", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					Application.Exit();
+					return;
 				}
 
 				if (AutoDetectCheck.Checked)

@@ -56,7 +56,7 @@ namespace ModemDoctorUSB.Tests {
                     frmModemDoctor form = Open("COM3", false);
                     List<string> messages = Erase(form);
                     Assert.StartsWith("Unable to open port because it is already in use.", messages[0]);
-                    Assert.StartsWith("Unable to connect to port.", messages[messages.Count - 1]);
+                    Assert.Single(messages);
                     Assert.DoesNotContain("AT*RESETCFG", modem.Output);
                 } finally {
                     other.PortOpen = false;
