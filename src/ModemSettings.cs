@@ -147,12 +147,12 @@ namespace ModemDoctorUSB {
             if (port.SendCommand("ATI1") && (port.Receive.IndexOf("AirLink") >= 0 || port.Receive.IndexOf("Sierra Wireless") >= 0)) {
                 // The model ID is taken from the line after the first CRLF; with no CRLF, IndexOf
                 // gives -1 and the reply is read from its first character.
-                string cpji = port.Receive.Substring(port.Receive.IndexOf("\r\n") + 2);
+                string idLine = port.Receive.Substring(port.Receive.IndexOf("\r\n") + 2);
 
                 // The first two characters are a hex model code, e.g. "0A" gives model 10. A reply
                 // shorter than two characters throws here, and nothing catches it.
-                string cpjid = cpji.Substring(0, 2);
-                Model = (Models)Convert.ToUInt32(cpjid, 16);
+                string modelCode = idLine.Substring(0, 2);
+                Model = (Models)Convert.ToUInt32(modelCode, 16);
             } else if (port.SendCommand("ATI0") && (port.Receive.IndexOf("SB 555") >= 0 || port.Receive.IndexOf("WAVECOM") >= 0 || port.Receive.IndexOf("Research In Motion") >= 0)) {
                 Model = Models.Redwing;
             } else {
@@ -180,17 +180,17 @@ namespace ModemDoctorUSB {
                     ESN = string.Empty;
                 }
             } else {
-                int diff;
+                int now;
                 int start = Environment.TickCount;
                 do {
                     port.SendCommand("ATI3");
                     // One second between retries. The 15 second limit therefore allows roughly a
                     // dozen tries, each also waiting on the port timeout.
                     System.Threading.Thread.Sleep(1000);
-                    diff = Environment.TickCount;
+                    now = Environment.TickCount;
                     // TickCount wraps after about 24.9 days of uptime; the subtraction still gives
                     // the right elapsed time across the wrap.
-                    if ((diff - start) > 15000) {
+                    if ((now - start) > 15000) {
                         // Lot of time has elapsed
                         return false;
                     }
@@ -252,28 +252,28 @@ namespace ModemDoctorUSB {
         public bool GetTechnology()
         {
             if (0 != Model && Models.UNKNOWN != Model) {
-                bool cpjiOK = port.SendCommand("ATI1");
+                bool ati1OK = port.SendCommand("ATI1");
                 DELAY();
-                if (!cpjiOK)
+                if (!ati1OK)
                     return false;
 
                 try {
                     // Find the Sierra Device Model
-                    string cpji = port.Receive.Substring(port.Receive.IndexOf("\r\n") + 2);
+                    string idLine = port.Receive.Substring(port.Receive.IndexOf("\r\n") + 2);
 
                     // The second pair of hex digits on the ATI1 ID line is the technology code,
                     // e.g. "0A03..." gives technology 3.
-                    string cpjid = cpji.Substring(2, 2);
+                    string technologyCode = idLine.Substring(2, 2);
 
                     // Find the Sierra Technology
-                    Technology = (Technologies)Int32.Parse(cpjid, System.Globalization.NumberStyles.HexNumber);
+                    Technology = (Technologies)Int32.Parse(technologyCode, System.Globalization.NumberStyles.HexNumber);
                     Console.WriteLine("Technology = " + Technology);
                     return true;
                 } catch { return false; }
             } else {
                 // For Aircards, we need to find the Hardware model.
-                bool atO = port.SendCommand("ATI0");
-                if (!atO)
+                bool ati0OK = port.SendCommand("ATI0");
+                if (!ati0OK)
                     return false;
 
                 // Check For Hardware Models (SB555 || GPRS_RIM || GPRS_WAVECOM || CDMA_WAVECOM)
@@ -559,9 +559,9 @@ namespace ModemDoctorUSB {
         public bool Send(string atcmd)
         {
             // The 350 ms pause follows every command sent through here.
-            bool cpjOK = port.SendCommand(atcmd);
+            bool cmdOK = port.SendCommand(atcmd);
             DELAY();
-            return cpjOK;
+            return cmdOK;
         }
 
         /// <summary>

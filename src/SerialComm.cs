@@ -20,7 +20,7 @@ namespace ModemDoctorUSB {
         /// <summary>
         /// multicast delegate
         /// </summary>
-        private OnCommEvent d;
+        private OnCommEvent commHandler;
 
         /// <summary>
         /// Our statically defined comm port handler
@@ -32,8 +32,8 @@ namespace ModemDoctorUSB {
         /// status changes on our static port
         /// </summary>
         public event OnCommEvent OnComm {
-            add { d += value; }
-            remove { d -= value; }
+            add { commHandler += value; }
+            remove { commHandler -= value; }
         }
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace ModemDoctorUSB {
         /// </summary>
         static SerialComm() { com_port = new SerialPort();recv_buf = ""; }
 
-        static private bool start = true;
+        static private bool firstInstance = true;
         /// <summary>
         /// True while SendCommand lets UI handlers run during its wait
         /// </summary>
@@ -129,7 +129,7 @@ namespace ModemDoctorUSB {
             timeout = 5000;
             // The shared port is static, so its receive handler is attached only once. Later
             // instances would otherwise append every incoming chunk to recv_buf more than once.
-            if (start) { start = false;
+            if (firstInstance) { firstInstance = false;
                 commEventDelegate = new OnCommEvent(com_port_OnComm);
                 com_port.OnComm += commEventDelegate;
             }
@@ -145,7 +145,7 @@ namespace ModemDoctorUSB {
             // 7E1 and 7O1.
             int[] bauds = new int[] { 115200, 19200, 9600, 57600, 38400, 2400, 1200, 600, 300, 115200 };
             Parities[] parities = new Parities[]{ Parities.None,  Parities.Even, Parities.Odd};
-            int[] datas = new int[] { 8, 7, 7 };
+            int[] dataBits = new int[] { 8, 7, 7 };
 
             int timeout_save = timeout;
             // A short 500 ms timeout per probe keeps the 30 probes to about 15 seconds at most.
@@ -160,7 +160,7 @@ namespace ModemDoctorUSB {
                 for (int j = 0; j < parities.Length; j++) {
                     com_port.BaudRate = bauds[i];
                     com_port.Parity = parities[j];
-                    com_port.DataBits = datas[j];
+                    com_port.DataBits = dataBits[j];
                     com_port.PortOpen = true;
                     System.Threading.Thread.Sleep(50);
                     if (SendCommand("ATE1Q0V1")) {
@@ -226,15 +226,15 @@ namespace ModemDoctorUSB {
                 // Polls the port as well as relying on the Receive event. Either path appends to
                 // the shared recv_buf.
                 recv_buf += com_port.Input;
-                int diff = System.Environment.TickCount;
-                if (diff - start >= timeout) {
+                int now = System.Environment.TickCount;
+                if (now - start >= timeout) {
                     System.Console.WriteLine("Timeout (" + command + "): " + recv_buf);
                     return false;
                 }
                 // Keeps the UI responsive while waiting. Other UI handlers may run meanwhile.
                 waiting = true;
                 try { Application.DoEvents(); } finally { waiting = false; }
-                System.Threading.Thread.Sleep(100); ;
+                System.Threading.Thread.Sleep(100);
             } while (recv_buf.IndexOf("\r\nOK\r\n") < 0 &&
                      recv_buf.IndexOf("\r\nERROR\r\n") < 0);
 
@@ -300,8 +300,8 @@ namespace ModemDoctorUSB {
 
                 // Our CTS Status Changed!
                 case CommEvent.CTS:
-                    if (d != null)
-                        d(e);
+                    if (commHandler != null)
+                        commHandler(e);
                     break;
 
                 // We can send data without wondering if recipient will recieve it
