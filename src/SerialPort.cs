@@ -285,9 +285,6 @@ namespace ModemDoctorUSB {
 								IntPtr.Zero);
 
 			if (hPort == new IntPtr(Win32Com.INVALID_HANDLE_VALUE)) {
-
-				int err = Marshal.GetLastWin32Error();
-				
 				return false;
 			}
 			// From here on the handle is held and Close releases it.
@@ -314,12 +311,12 @@ namespace ModemDoctorUSB {
 			dcb.init(settings.parity == Parities.Odd || settings.parity == Parities.Even,
 					 settings.txFlowCTS,
 					 settings.txFlowDSR,
-					 (int)settings.useDTR,
+					 settings.useDTR,
 					 settings.rxGateDSR,
 					 !settings.txWhenRxXoff,
 					 settings.txFlowX,
 					 settings.rxFlowX,
-					 (int)settings.useRTS);
+					 settings.useRTS);
             dcb.BaudRate = settings.baudRate;
             dcb.ByteSize = (byte)settings.dataBits;
             // The enum values are cast straight into DCB bytes, so their numbers must equal the
@@ -346,9 +343,8 @@ namespace ModemDoctorUSB {
                     dcb.XoffLim = dcb.XonLim = (short)(props.dwCurrentRxQueue / 10);
                 }
                 else {
-                    byte t = 8;
-                    dcb.XonLim = t;
-                    dcb.XoffLim = t;
+                    dcb.XonLim = 8;
+                    dcb.XoffLim = 8;
                 }
             }
             else {
@@ -430,7 +426,6 @@ namespace ModemDoctorUSB {
 					do { 
 						n = 0;
 						if (!Win32Com.ReadFile(hPort,readbuf,(uint)readbuf.Length,out n,lpOverlapped)) {
-                        int err = Marshal.GetLastWin32Error();
                         throw new Exception("IO Error [004]");
 						}
 						if (n > 0) {

@@ -427,7 +427,7 @@ namespace ModemDoctorUSB {
 		    
 					unsafe {
 						IntPtr pos;
-						pos = (IntPtr) pTable;
+						pos = pTable;
 						while((int) pos != 0) {
 							AdapterInfo info = new AdapterInfo();
 							byte[] buf = new byte [260];
@@ -519,9 +519,9 @@ namespace ModemDoctorUSB {
 							// Packs the address with its first octet in the low byte. Bytes 1, 2,
 							// 3, 4 give 0x04030201.
 							byte[] bytes = IPAddress.Parse(info.address).GetAddressBytes();
-							foreach(byte inner in bytes) {
+							foreach(byte octet in bytes) {
 								ipForwardRow.dwForwardNextHop = ipForwardRow.dwForwardNextHop >> 8;
-								ipForwardRow.dwForwardNextHop = ipForwardRow.dwForwardNextHop | ((uint) inner) << 24;
+								ipForwardRow.dwForwardNextHop = ipForwardRow.dwForwardNextHop | ((uint) octet) << 24;
 							}
 						}
 						ipForwardRow.dwForwardIfIndex = info.index;

@@ -68,7 +68,7 @@ namespace ModemDoctorUSB {
 			out uint nNumberOfBytesRead, IntPtr lpOverlapped);
 
 		[DllImport("kernel32.dll", SetLastError=true)]
-		internal static extern bool WriteFile(IntPtr fFile, byte[] lpBuffer, uint nNumberOfBytesToWrite,
+		internal static extern bool WriteFile(IntPtr hFile, byte[] lpBuffer, uint nNumberOfBytesToWrite,
 			out uint lpNumberOfBytesWritten, IntPtr lpOverlapped);
 
 		[DllImport("kernel32.dll", SetLastError=true)]

@@ -451,8 +451,8 @@ namespace ModemDoctorUSB
 						BaudCombo.Text,
 						DataBitsCombo.Text,
 						(Parities)ParityCombo.SelectedItem,
-						(StopBits)stopBits,
-						(Handshake)flowControl);
+						stopBits,
+						flowControl);
 				}
 
 				// Both an open port and a ready-to-send line are required before the reset command
@@ -511,8 +511,6 @@ namespace ModemDoctorUSB
 				else
 				{
 					/* determine server address - doesn't work for IPv6 */
-					string[] dsString = new string[1];
-					dsString[0] = device;
 					string query = string.Format(
 						"SELECT Description,IPAddress,DefaultIPGateway,DHCPServer FROM Win32_NetworkAdapterConfiguration", new object[0]);
 
@@ -609,8 +607,7 @@ namespace ModemDoctorUSB
 			ParityCombo.Items.Add(Parities.Mark);
 			ParityCombo.Items.Add(Parities.Space);
 
-			StringCollection ports = null;
-			ports = SerialPort.EnumPorts();
+			StringCollection ports = SerialPort.EnumPorts();
 			foreach (string port in ports)
 			{
 				PortCombo.Items.Add(port);
