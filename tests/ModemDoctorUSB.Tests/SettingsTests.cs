@@ -3,7 +3,7 @@ using Xunit;
 
 namespace ModemDoctorUSB.Tests {
     /// <summary>
-    /// The settings string and ESN conversions that the connection and query jobs rest on.
+    /// The settings string and ESN conversions that connecting and the modem queries rest on.
     /// </summary>
     public class SettingsTests {
         [Fact]
